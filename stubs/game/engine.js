@@ -1,0 +1,1 @@
+var SudokuEngine = {}; // Stand-in for the game's engine: only the marker that GameIsAvailable looks for.
